@@ -112,12 +112,12 @@ namespace System.Windows.Media.Imaging
             set
             {
                 uriSource = value;
-                Task.Run(() =>
+                Task.Run(async () =>
                 {
                     if (value.IsAbsoluteUri)
-                        WebRequest.Create(value).GetResponse().Close();
+                        (await WebRequest.Create(value).GetResponseAsync()).Close();
                     else
-                        File.ReadAllBytes(Path.Combine(AppContext.BaseDirectory, value.OriginalString));
+                        await File.ReadAllBytesAsync(Path.Combine(AppContext.BaseDirectory, value.OriginalString));
                     Deployment.Current.Dispatcher.BeginInvoke(() => ImageOpened?.Invoke(this, new RoutedEventArgs()));
                 });
             }
