@@ -60,6 +60,7 @@ namespace WingPaper
                 if (!_downloadedCountries[_selectedDay].ContainsKey(_imgLoc) || _downloadedCountries[_selectedDay][_imgLoc] < 1)
                 {
                     string _myloc = _imgLoc;
+                    int _myday = _selectedDay;
                     string bingUrlFmt = string.Format(bingFmt, _selectedDay, _imgLoc);
                     if (!_downloadedCountries[_selectedDay].ContainsKey(_imgLoc)) _downloadedCountries[_selectedDay].Add(_imgLoc, 1);
                     HttpWebRequest request = (HttpWebRequest)HttpWebRequest.Create(bingUrlFmt);
@@ -67,7 +68,7 @@ namespace WingPaper
                     request.UserAgent = "Windows Phone Search (Windows Phone OS 7.10;Microsoft;XDeviceEmulator;7.10;7720)"; // Imitating Bing
                     request.Headers["Referer"] = new Uri(bingUrlFmt).Host; //Imitating Bing
                     request.Headers["Range"] = "bytes=0-0"; // I dont want to download pictures here, so cut dat shit!
-                    request.BeginGetResponse(result => { responseHandler(result, request, _myloc, bingUrlFmt); }, null);
+                    request.BeginGetResponse(result => { responseHandler(result, request, _myday, _myloc, bingUrlFmt); }, null);
                 }
                 else
                 {
@@ -109,7 +110,7 @@ namespace WingPaper
             updateProgress();
         }
 
-        private void responseHandler(IAsyncResult asyncResult, HttpWebRequest request, string myloc, string _imgUri)
+        private void responseHandler(IAsyncResult asyncResult, HttpWebRequest request, int myday, string myloc, string _imgUri)
         {
             HttpWebResponse response;
             try
@@ -131,7 +132,7 @@ namespace WingPaper
                 }
                 estimated_download = 0;
                 networkUnavailable = true;
-                _downloadedCountries[_selectedDay][myloc] = 0;
+                _downloadedCountries[myday][myloc] = 0;
                 return;
             }
             if (request.HaveResponse)
@@ -161,10 +162,10 @@ namespace WingPaper
                 {
                     if (_etag != "")
                     {
-                        _wholeDayPictures[_selectedDay].Add(_etag, myloc, _imgTitle, _imgUri); // Add Picture to the list
-                        _wholeDayPictures[_selectedDay].myDay[_etag].PropertyChanged += new System.ComponentModel.PropertyChangedEventHandler(updateProgress2);
+                        _wholeDayPictures[myday].Add(_etag, myloc, _imgTitle, _imgUri); // Add Picture to the list
+                        _wholeDayPictures[myday].myDay[_etag].PropertyChanged += new System.ComponentModel.PropertyChangedEventHandler(updateProgress2);
                     }
-                    _downloadedCountries[_selectedDay][myloc] = 2; // Downloaded picture for this location
+                    _downloadedCountries[myday][myloc] = 2; // Downloaded picture for this location
                     updateProgress();                
                 }));
             }

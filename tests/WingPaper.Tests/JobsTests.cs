@@ -115,15 +115,21 @@ namespace WingPaper.Tests
         }
 
         [Fact]
-        public void PickingADayListsItsPicturesAndADayLoadedIsNotAskedAgain()
+        public void PickingADayListsItsOwnPicturesAndADayLoadedIsNotAskedAgain()
         {
             StringWriter printed = new StringWriter();
             Console.SetOut(printed);
             WebApplication service = Service();
-            MainPage page = Launch();
-            Until(() => Loaded(page));
-            OnUi(() => Phone.Do("pick 3"));
+            MainPage page = OnUi(() =>
+            {
+                MainPage launched = Launch();
+                Phone.Do("pick 3");
+                return launched;
+            });
             Until(() => Loaded(page) && Pictures(page).All(p => p.etag.StartsWith("\"3-")));
+            OnUi(() => Phone.Do("pick 0"));
+            Until(() => Loaded(page) && Pictures(page).All(p => p.etag.StartsWith("\"0-")));
+            OnUi(() => Phone.Do("pick 3"));
             service.DisposeAsync().AsTask().Wait();
             OnUi(() => Phone.Do("pick 0"));
             Thread.Sleep(1000);
