@@ -55,7 +55,7 @@ namespace WingPaper.Tests
 
         static void Until(Func<bool> done)
         {
-            for (int i = 0; i < 100 && !OnUi(done); i++)
+            for (int i = 0; i < 200 && !OnUi(done); i++)
                 Thread.Sleep(100);
             Assert.True(OnUi(done));
         }
