@@ -93,8 +93,8 @@ namespace WingPaper
                 if (_downloadedCountries[_selectedDay][_imgLoc] == 2) done_files++;
             }
             int _progress = (int)(done_files / (float)countries.Length * 50);
-            if (_wholeDayPictures[_selectedDay].myDay.Count != 0) _progress += _wholeDayPictures[_selectedDay].myDayOC.Count / (_wholeDayPictures[_selectedDay].myDay.Count + (countries.Length - done_files)) * 50;
-            _progress = (int)(_progress / 50f * 100); //I'm sure there is a better way...
+            if (_wholeDayPictures[_selectedDay].myDay.Count != 0) _progress += (int)(_wholeDayPictures[_selectedDay].myDayOC.Count / (float)(_wholeDayPictures[_selectedDay].myDay.Count + (countries.Length - done_files)) * 50);
+            _progress = (int)(_progress / 100f * 100); //I'm sure there is a better way...
             if (_progress >= 100)
             {
                 this.progressBar.IsIndeterminate = false;
@@ -132,7 +132,7 @@ namespace WingPaper
                 }
                 estimated_download = 0;
                 networkUnavailable = true;
-                _downloadedCountries[myday][myloc] = 0;
+                Invoke(new Action(() => { _downloadedCountries[myday][myloc] = 0; }));
                 return;
             }
             if (request.HaveResponse)

@@ -52,7 +52,24 @@ namespace WingPaper
 
         private void responseHandler(IAsyncResult asyncResult, HttpWebRequest request,string orientation)
         {
-            HttpWebResponse response = (HttpWebResponse)request.EndGetResponse(asyncResult);
+            HttpWebResponse response;
+            try
+            {
+                response = (HttpWebResponse)request.EndGetResponse(asyncResult);
+            }
+            catch (Exception)
+            {
+                Invoke(new Action(() =>
+                {
+                    if (loadingBlock.Visibility == System.Windows.Visibility.Visible)
+                    {
+                        loadingBar.IsIndeterminate = false;
+                        loadingBlock.Visibility = System.Windows.Visibility.Collapsed;
+                        MessageBox.Show("Unable to connect to server. Please check internet connection.", "Error", MessageBoxButton.OK);
+                    }
+                }));
+                return;
+            }
             App app = Application.Current as App;
             Stream respStream = response.GetResponseStream();
             if (request.HaveResponse)
@@ -70,6 +87,9 @@ namespace WingPaper
                         isofile.Write(audioData, 0, (int)len);
                         mediaLibrary.SavePicture(_imgFile, audioData);
                         isofile.Close();
+                    }
+                    lock (dt)
+                    {
                         string ch_text = "";
                         if (orientation == "v")
                         {

@@ -166,7 +166,7 @@ namespace WingPaper.Tests
         [Fact]
         public void SaveKeepsThePictureInBothOrientations()
         {
-            using WebApplication service = Service();
+            WebApplication service = Service();
             MainPage page = Launch();
             Until(() => Loaded(page));
             OnUi(() => Phone.Do("tap 0"));
@@ -192,6 +192,22 @@ namespace WingPaper.Tests
                 Assert.Equal(served, kept.ToArray());
                 Assert.Equal(served, File.ReadAllBytes(Path.Combine("SavedPictures", file)));
             }
+            // The same picture opened again in the same minute: its files are kept already.
+            zoom = OnUi(() => Reopened(app));
+            Until(() => Named<TextBlock>(zoom, "loadingText").Text == "Saved OK");
+            StringWriter printed = new StringWriter();
+            Console.SetOut(printed);
+            service.DisposeAsync().AsTask().Wait();
+            zoom = OnUi(() => Reopened(app));
+            Until(() => printed.ToString().Contains("Error: Unable to connect to server. Please check internet connection.")
+                && Named<Border>(zoom, "loadingBlock").Visibility == Visibility.Collapsed && zoom.ApplicationBar.IsVisible);
+        }
+
+        static Zoom Reopened(App app)
+        {
+            app.RootFrame.Navigate(new Uri("/Zoom.xaml", UriKind.Relative));
+            Phone.Do("press save");
+            return (Zoom)app.RootFrame.Content;
         }
 
         [Fact]
