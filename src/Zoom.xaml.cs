@@ -75,17 +75,17 @@ namespace WingPaper
             if (request.HaveResponse)
             {
                 var _imgFile = orientation + app.zoomImageFileName;
-                using (IsolatedStorageFile umStore = IsolatedStorageFile.GetUserStoreForApplication())
+                using (IsolatedStorageFile userStore = IsolatedStorageFile.GetUserStoreForApplication())
                 {
-                    if (!umStore.FileExists(_imgFile))
+                    if (!userStore.FileExists(_imgFile))
                     {
-                        IsolatedStorageFileStream isofile = umStore.CreateFile(_imgFile);
+                        IsolatedStorageFileStream isofile = userStore.CreateFile(_imgFile);
                         MediaLibrary mediaLibrary = new MediaLibrary();
                         var len = respStream.Length;
-                        var audioData = new byte[len];
-                        respStream.Read(audioData, 0, (int)len);
-                        isofile.Write(audioData, 0, (int)len);
-                        mediaLibrary.SavePicture(_imgFile, audioData);
+                        var imageData = new byte[len];
+                        respStream.Read(imageData, 0, (int)len);
+                        isofile.Write(imageData, 0, (int)len);
+                        mediaLibrary.SavePicture(_imgFile, imageData);
                         isofile.Close();
                     }
                     lock (dt)
