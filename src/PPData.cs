@@ -20,13 +20,11 @@ namespace WingPaper
                 myDay[ETag].addCountry(_countryCode);
                 return;
             }
-            Action Ht = new Action(() =>
+            MainPage.Invoke(new Action(() =>
                 {
-                    pictureInfo _picture = new pictureInfo(_countryCode,_imgTitle,_imgUri,ETag);
-                    myDay[ETag] = _picture;
+                    myDay[ETag] = new pictureInfo(_countryCode,_imgTitle,_imgUri,ETag);
                     myDay[ETag].PropertyChanged += new PropertyChangedEventHandler(listUpdated);
-                });
-            MainPage.Invoke(Ht);
+                }));
         }
 
         private void listUpdated(Object sender, PropertyChangedEventArgs e)
@@ -82,8 +80,7 @@ namespace WingPaper
         {
             string subcode = code.Substring(code.IndexOf('-') + 1,2).ToLower();
             string url = "flags/"+subcode+".png";
-            BitmapImage ch_flag = new BitmapImage(new Uri(url,UriKind.Relative));
-            return ch_flag;
+            return new BitmapImage(new Uri(url,UriKind.Relative));
         }
 
         public event PropertyChangedEventHandler PropertyChanged;
