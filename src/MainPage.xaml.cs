@@ -61,14 +61,14 @@ namespace WingPaper
                 {
                     string _myloc = _imgLoc;
                     int _myday = _selectedDay;
-                    string bingUrlFmt = string.Format(bingFmt, _selectedDay, _imgLoc);
+                    string bingUrl = string.Format(bingFmt, _selectedDay, _imgLoc);
                     if (!_downloadedCountries[_selectedDay].ContainsKey(_imgLoc)) _downloadedCountries[_selectedDay].Add(_imgLoc, 1);
-                    HttpWebRequest request = (HttpWebRequest)HttpWebRequest.Create(bingUrlFmt);
+                    HttpWebRequest request = (HttpWebRequest)HttpWebRequest.Create(bingUrl);
                     request.Method = "GET";
                     request.UserAgent = "Windows Phone Search (Windows Phone OS 7.10;Microsoft;XDeviceEmulator;7.10;7720)"; // Imitating Bing
-                    request.Headers["Referer"] = new Uri(bingUrlFmt).Host; //Imitating Bing
+                    request.Headers["Referer"] = new Uri(bingUrl).Host; //Imitating Bing
                     request.Headers["Range"] = "bytes=0-0"; // I dont want to download pictures here, so cut dat shit!
-                    request.BeginGetResponse(result => { responseHandler(result, request, _myday, _myloc, bingUrlFmt); }, null);
+                    request.BeginGetResponse(result => { responseHandler(result, request, _myday, _myloc, bingUrl); }, null);
                 }
                 else
                 {
@@ -137,25 +137,24 @@ namespace WingPaper
             }
             if (request.HaveResponse)
             {
-                List<string> _pc = new List<string>(); // Stores hotspot info
+                List<string> _hotspots = new List<string>(); // Stores hotspot info
                 string _etag = ""; //Used as picture id
                 string _imgTitle = "";
                 //Get info from headers
                 foreach (string item in response.Headers.AllKeys)
                 {
-                    string itemKey = item;
                     string itemValue = response.Headers[item];
-                    if (itemKey.Contains("Image-Info-Credit"))
+                    if (item.Contains("Image-Info-Credit"))
                     {
                         _imgTitle = HttpUtility.UrlDecode(itemValue);
                     }
-                    else if (itemKey.Contains("ETag"))
+                    else if (item.Contains("ETag"))
                     {
                         _etag = itemValue;
                     }
-                    else if (itemKey.Contains("Image-Info-Hotspot-"))
+                    else if (item.Contains("Image-Info-Hotspot-"))
                     {
-                        _pc.Add(HttpUtility.UrlDecode(itemValue));
+                        _hotspots.Add(HttpUtility.UrlDecode(itemValue));
                     }
                 }
                 Invoke(new Action(() =>
@@ -203,13 +202,13 @@ namespace WingPaper
 
         private void ImgList_DoubleTap(object sender, System.Windows.Input.GestureEventArgs e)
         {
-            pictureInfo _pc = (pictureInfo)ImgList.SelectedItem;
-            if (_pc != null)
+            pictureInfo _picture = (pictureInfo)ImgList.SelectedItem;
+            if (_picture != null)
             {
                 App app = Application.Current as App;
-                app.zoomImage = _pc.image;
-                app.zoomImageUri = _pc.image.UriSource;
-                app.zoomImageFileName = DateTime.Now.ToString("yyyyMMdd-HHmm-") + _pc.countryCode[0] + ".jpg";
+                app.zoomImage = _picture.image;
+                app.zoomImageUri = _picture.image.UriSource;
+                app.zoomImageFileName = DateTime.Now.ToString("yyyyMMdd-HHmm-") + _picture.countryCode[0] + ".jpg";
                 NavigationService.Navigate(new Uri("/Zoom.xaml", UriKind.Relative));
             }
         }
